@@ -1,0 +1,11 @@
+using System.IO.Compression;
+using System.Runtime.InteropServices.ComTypes;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+
+namespace LanraTec {
+/// <summary>
+/// Kept as a constant that matches the program folder's version.
+/// </summary>
+internal static class AppVersion { public const string Value = "1.0.3"; }
+}

@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+using System.IO.Compression;
+using System.Runtime.InteropServices.ComTypes;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+
+namespace LanraTec {
+/// <summary>
+/// ServiceManager checks Identify again before each start, poll and stop request.
+/// </summary>
+public interface IServiceBackend {
+    ControllerIdentity Identify();
+    Dictionary<string,Reading> ReadLive();
+    void Start(ServiceOperation op);
+    ServiceReport Poll(ServiceOperation op);
+    void StopRegen();
+}
+}
