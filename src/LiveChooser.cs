@@ -92,7 +92,7 @@ namespace LanraTec
             AcceptButton = save;
         }
 
-        private static Button Small(string text, bool primary)
+        internal static Button Small(string text, bool primary)
         {
             var btn = new Button
             {

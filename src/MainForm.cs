@@ -607,7 +607,7 @@ namespace LanraTec
                     : (problems.Count > 0 ? "Controller identity incomplete: " + string.Join(", ", problems.Take(3)) + (problems.Count > 3 ? "..." : "")
                     : caps[op] ? "Verified routine installed." : "No verified routine installed for this exact controller and calibration.");
                 var body = new List<string> { "Status: " + (caps[op] ? "Available" : "Not available for this truck"), "Why: " + why };
-                if (op == ServiceOperation.BackToBackRegen)
+                if (op == ServiceOperation.ParkedRegen)
                     body.Add("Needs: truck parked, verified start conditions, a clear outdoor area and a technician supervising the whole time.");
                 else if (op == ServiceOperation.DpfServiceReset || op == ServiceOperation.ScrRepairReset)
                     body.Add("Needs: the repair done first (clean/replace) and a repair note. A reset doesn't remove soot or ash.");
