@@ -13,7 +13,7 @@ namespace LanraTec
             StartPosition = FormStartPosition.CenterParent;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false; MinimizeBox = false; ShowIcon = false; ShowInTaskbar = false;
-            ClientSize = new Size(560, 560);
+            ClientSize = new Size(560, 660);
 
             var head = new Panel { Dock = DockStyle.Top, Height = 70 };
             head.Controls.Add(new Label { Text = "JOB NOTES", Font = Theme.Bold(14), ForeColor = Theme.Accent, AutoSize = true, Location = new Point(24, 12) });
@@ -70,7 +70,7 @@ namespace LanraTec
             list.Controls.Add(new Label { Text = label, ForeColor = Theme.Muted, AutoSize = true, Margin = new Padding(0, 6, 0, 2) });
             var box = new TextBox
             {
-                Text = text, Width = 500, Multiline = multi, Height = multi ? 80 : 26,
+                Text = text, Width = 480, Multiline = multi, Height = multi ? 80 : 26,
                 ScrollBars = multi ? ScrollBars.Vertical : ScrollBars.None,
                 BackColor = Theme.Panel2, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle,
             };
