@@ -89,7 +89,7 @@ public class Session : IDisposable {
             // Demo results skip Finish, so no VIN lookup runs and no report is saved.
             if (demo) { return Demo.Result(); }
             else if (heavy != null) { r = heavy.Scan(vinOnly); if (r != null) r.Adapter = AdapterName + " (" + heavy.Connected + ")"; }
-            else if (light != null) { r = light.Scan(vinOnly); if (r != null) r.Adapter = AdapterName + " (OBD-II CAN 500k)"; }
+            else if (light != null) { r = light.Scan(vinOnly); if (r != null) r.Adapter = AdapterName + " (" + light.Mode + ")"; }
             if (r == null) throw new Exception("The truck stopped answering. Check the key is ON, then press Auto Scan.");
             return Finish(r);
         }
