@@ -205,7 +205,7 @@ public class Session : IDisposable {
     public static Dictionary<string,string> DecodeVinOnline(string vin) {
         // Sets the protocol process-wide, since the .NET 4.5 default does not include TLS 1.2.
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-        var req = (HttpWebRequest)WebRequest.Create("https://vpic.nhtsa.dot.gov/api/vehicles/DecodeVinValues/" + Uri.EscapeDataString(vin) + "?format=json");
+        var req = (HttpWebRequest)WebRequest.Create((Environment.GetEnvironmentVariable("VIN_DECODER_URL") ?? "https://vpic.nhtsa.dot.gov") + "/api/vehicles/DecodeVinValues/" + Uri.EscapeDataString(vin) + "?format=json");
         req.Timeout = 6000; req.ReadWriteTimeout = 6000; req.UserAgent = "LanraTec";
         string body;
         using (var resp = req.GetResponse()) using (var rd = new StreamReader(resp.GetResponseStream())) body = rd.ReadToEnd();
