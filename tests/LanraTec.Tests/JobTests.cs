@@ -48,6 +48,40 @@ namespace LanraTec.Tests
         }
 
         [Fact]
+        public void TheHeaderArtAndIconAreEmbedded()
+        {
+            Assert.NotNull(Theme.Res("header-emblem.png"));
+            Assert.NotNull(Theme.Res("header-wordmark.png"));
+            using (var icon = typeof(Theme).Assembly.GetManifestResourceStream("LanraTec.icon.ico"))
+                Assert.Equal(32, new System.Drawing.Icon(icon).Width);
+        }
+
+        [Fact]
+        public void AftertreatmentIdentityComesFromARealScanOnly()
+        {
+            var scan = new ScanResult { Protocol = "Heavy duty (J1939)", Vin = "1XKYD49X5LJ412345" };
+            scan.Vehicle["ModelYear"] = "2020";
+            scan.Vehicle["EngineModel"] = "MX-13";
+            scan.Modules.Add(new Module { Address = "SA 0", Make = "PACCAR", Model = "MX-13", Software = "MX13 1.4.2" });
+            scan.Modules.Add(new Module { Address = "SA 61", Make = "PACCAR", Model = "ACM-2.1", Software = "ACM 1.9.4" });
+            var id = ServiceManager.FromScan(scan);
+            Assert.Equal("PACCAR MX-13", id.Ecm);
+            Assert.Equal("ACM 1.9.4", id.AftertreatmentCalibration);
+            Assert.Equal("commercial", id.Application);
+            Assert.Equal(new[] { "Emissions generation not identified" }, id.Problems());
+            Assert.Equal(9, ServiceManager.FromScan(Demo.Result()).Problems().Count);   // a demo gives an empty identity
+            var caps = new ServiceManager(e => { }).Capabilities(id);
+            Assert.Equal(5, caps.Count);
+            Assert.DoesNotContain(true, caps.Values);
+            string audit = Path.GetTempFileName();
+            JsonlAudit.Write(audit, new Dictionary<string, object> { { "event", "first" } });
+            JsonlAudit.Write(audit, new Dictionary<string, object> { { "event", "second" } });
+            File.AppendAllText(audit, "not json\n");
+            Assert.Equal(new object[] { "second", "first" }, JsonlAudit.Read(audit, 10).ConvertAll(e => e["event"]));
+            File.Delete(audit);
+        }
+
+        [Fact]
         public void PdfReportHoldsTheCodesBeforeAndAfterAClear()
         {
             Demo.Cleared = false;

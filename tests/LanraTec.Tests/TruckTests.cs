@@ -90,6 +90,22 @@ namespace LanraTec.Tests
         }
 
         [Fact]
+        public void FindAdaptersListsTheDriversAndAPickedOneScans()
+        {
+            Environment.CurrentDirectory = Path.Combine(Stand.Stubs, "windows");
+            var heavy = Rp1210.FindDevices().Single();
+            Assert.Equal("NEXIQ USB-Link 2", heavy.ToString());
+            Assert.Equal("NULN2R32", heavy.Dll);
+            Assert.Equal("GODIAG GT101", J2534.FindDevices().Single().ToString());
+            Environment.SetEnvironmentVariable("TRUCK_FILE", Truck);
+            using (var s = new Session())
+            {
+                Assert.Equal(Vin, s.Connect(true, heavy, null).Vin);
+                Assert.Equal("NEXIQ USB-Link 2", s.AdapterName);
+            }
+        }
+
+        [Fact]
         public void WithTheKeyOffNothingAnswersOnEitherNetwork()
         {
             string off = Stand.TruckFile("# key off: both networks silent\n");
