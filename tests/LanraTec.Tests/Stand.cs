@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
 
 namespace LanraTec.Tests
 {
@@ -31,6 +34,16 @@ namespace LanraTec.Tests
             var s = new Session();
             r = s.Connect(vinOnly, null, null);
             return s;
+        }
+
+        /// <summary>LIVE DATA for ms, then what it shows: "value unit" by name.</summary>
+        public static Dictionary<string, string> Live(Session s, int ms)
+        {
+            s.StartLive();
+            Thread.Sleep(ms);
+            var live = s.LiveSnapshot().ToDictionary(v => v.Name, v => v.Value + " " + v.Unit);
+            s.StopLive();
+            return live;
         }
 
         public static string TruckFile(string text)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Threading;
 using Xunit;
 
 namespace LanraTec.Tests
@@ -77,10 +76,7 @@ namespace LanraTec.Tests
             ScanResult r;
             using (var s = Stand.Connect(Truck, true, true, out r))
             {
-                s.StartLive();
-                Thread.Sleep(2500);
-                var live = s.LiveSnapshot().ToDictionary(v => v.Name, v => v.Value + " " + v.Unit);
-                s.StopLive();
+                var live = Stand.Live(s, 2500);
                 Assert.Equal("1400 rpm", live["Engine speed"]);
                 Assert.Equal("12456.3 h", live["Engine hours"]);   // answers the loop's request
                 Assert.Equal("72 %", live["DPF soot load"]);
@@ -178,10 +174,7 @@ namespace LanraTec.Tests
             ScanResult r;
             using (var s = Stand.Connect(Pickup, false, true, out r))
             {
-                s.StartLive();
-                Thread.Sleep(4500);
-                var live = s.LiveSnapshot().ToDictionary(v => v.Name, v => v.Value + " " + v.Unit);
-                s.StopLive();
+                var live = Stand.Live(s, 4500);
                 Assert.Contains((byte)0xA6, s.ObdSupported);
                 Assert.DoesNotContain((byte)0x78, s.ObdSupported);
                 Assert.Equal("800 rpm", live["Engine speed"]);
