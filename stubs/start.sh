@@ -15,7 +15,8 @@ trap 'kill $vpic 2>/dev/null; rm -f "$port"' EXIT
 for _ in $(seq 50); do [ -s "$port" ] && break; sleep 0.1; done
 export VIN_DECODER_URL="http://127.0.0.1:$(head -n 1 "$port")"
 cd "$here/windows"
-exe="$here/../src/bin/Release/net48/LanraTec.exe"
+# The plain path that Program.ExePath gives, so the wait below also finds the restarted program.
+exe="$(cd "$here/../src/bin/Release/net48" && pwd)/LanraTec.exe"
 mono "$exe"
 # An installed update restarts the program itself; the decoder stays up while it runs.
 while pgrep -f "$exe" > /dev/null; do sleep 2; done
