@@ -940,6 +940,9 @@ namespace LanraTec
                 // A fresh scan starts a new before/after pair for the report.
                 beforeClear = null;
                 clearedAt = null;
+                // The last truck's DPF tiles go; RefreshDpf builds this truck's from its live values.
+                dpfTiles.Clear();
+                dpfFlow.Controls.Clear();
                 RenderAll();
                 // Only a full scan that found faults jumps to the codes page.
                 ShowPage(vinOnly ? 0 : (last.Faults.Count > 0 ? 1 : 0));
@@ -961,6 +964,8 @@ namespace LanraTec
             last = session.StartDemo();
             beforeClear = null;
             clearedAt = null;
+            dpfTiles.Clear();
+            dpfFlow.Controls.Clear();
             RenderAll();
             ShowPage(0);
             status.Text = "Demo truck loaded. This is sample data, not a real truck.";
