@@ -17,7 +17,7 @@ namespace LanraTec
 
             var head = new Panel { Dock = DockStyle.Top, Height = 70 };
             head.Controls.Add(new Label { Text = "JOB NOTES", Font = Theme.Bold(14), ForeColor = Theme.Accent, AutoSize = true, Location = new Point(24, 12) });
-            head.Controls.Add(new Label { Text = "Printed at the top of the report. Leave blank what doesn't apply.", ForeColor = Theme.Muted, AutoSize = true, Location = new Point(26, 44) });
+            head.Controls.Add(new Label { Text = "Printed at the top of the PDF report. Leave blank what doesn't apply.", ForeColor = Theme.Muted, AutoSize = true, Location = new Point(26, 44) });
 
             var list = new FlowLayoutPanel
             {
