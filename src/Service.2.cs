@@ -72,7 +72,7 @@ public class ServiceManager {
             // holds the attempt even if Start throws.
             Log("start_intent", new Dictionary<string,object>{{"identity",id.ToDict()},{"operation",Service.Name(op)},
                 {"operator",oper},{"repair_note",repairNote??""},{"procedure",p.ProcedureReference},
-                {"readings",live.ToDictionary(kv=>kv.Key,kv=>(object)new Dictionary<string,object>{{"value",kv.Value.Value},{"unit",kv.Value.Unit},{"received_at",kv.Value.ReceivedAt}})}});
+                {"readings",live.ToDictionary(kv=>kv.Key,kv=>kv.Value==null?null:(object)new Dictionary<string,object>{{"value",kv.Value.Value},{"unit",kv.Value.Unit},{"received_at",kv.Value.ReceivedAt}})}});
             // Job is set before Backend.Start, so a failed or lost start leaves an "unknown" job
             // that blocks retries.
             Job=new ServiceJob{Operation=op,StartedAt=now}; active=p;
