@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
+using System.Windows.Forms;
 using iTextSharp.text.pdf;
 using Xunit;
 
@@ -79,6 +80,39 @@ namespace LanraTec.Tests
             File.AppendAllText(audit, "not json\n");
             Assert.Equal(new object[] { "second", "first" }, JsonlAudit.Read(audit, 10).ConvertAll(e => e["event"]));
             File.Delete(audit);
+        }
+
+        /// <summary>The AFTERTREATMENT page after the demo's live data, then AUTO SCAN of a pickup (needs a screen).</summary>
+        [Fact]
+        public void AScanAfterTheDemoDropsTheDemoTrucksDpfTiles()
+        {
+            Demo.Cleared = false;
+            var form = new MainForm();
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            Action<string, object[]> call = (name, args) => typeof(MainForm).GetMethod(name, flags).Invoke(form, args);
+            Func<string, object> field = name => typeof(MainForm).GetField(name, flags).GetValue(form);
+            form.Show();
+            try
+            {
+                call("DoDemo", null);
+                call("ToggleLive", null);
+                System.Threading.Thread.Sleep(700);
+                call("RefreshLive", null);
+                Assert.Contains("DPF soot load", ((Dictionary<string, Panel>)field("dpfTiles")).Keys);
+
+                Environment.SetEnvironmentVariable("TRUCK_FILE", Path.Combine(Stand.Stubs, "pickup.txt"));
+                Environment.CurrentDirectory = Path.GetTempPath();
+                call("DoScan", new object[] { false });
+                for (int i = 0; i < 600 && ((ScanResult)field("last")).Demo; i++)
+                {
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(50);
+                }
+                Assert.StartsWith("Light duty", ((ScanResult)field("last")).Protocol);
+                Assert.Empty((Dictionary<string, Panel>)field("dpfTiles"));
+                Assert.Empty(((Control)field("dpfFlow")).Controls);
+            }
+            finally { form.Close(); }
         }
 
         [Fact]
