@@ -1,8 +1,3 @@
-using System.IO.Compression;
-using System.Runtime.InteropServices.ComTypes;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
 namespace LanraTec {
 /// <summary>
 /// Kept as a constant that matches the program folder's version.

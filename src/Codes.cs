@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using System.IO.Compression;
-using System.Reflection;
 
 namespace LanraTec
 {

@@ -1,8 +1,4 @@
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Runtime.InteropServices.ComTypes;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace LanraTec {
 /// <summary>

@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.IO.Compression;
-using System.Runtime.InteropServices.ComTypes;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace LanraTec {
 public enum ServiceOperation { ParkedRegen, DpfServiceReset, ScrRepairReset, BrakePedalRelearn, VgtActuatorCalibration }

@@ -4,12 +4,8 @@ using System.Linq;
 using System.Net;
 using System.Collections;
 using System.IO;
-using System.Runtime.InteropServices;
-using System.IO.Compression;
-using System.Runtime.InteropServices.ComTypes;
 using System.Threading;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace LanraTec {
 // ---------------------------------------------------------------------------
