@@ -20,9 +20,9 @@ namespace LanraTec
         const string SrcTellerix = "Tellerix code list (generic description)";
         const string SrcBuiltIn = "Built-in generic description";
 
-        static Dictionary<string, string> obdHl;
+        static Dictionary<string, string> obdTellerix;
         static Dictionary<string, string> obdBuiltIn;
-        static Dictionary<string, string> spnHl;
+        static Dictionary<string, string> spnTellerix;
         static Dictionary<string, string> spnBuiltIn;
         static Dictionary<string, string> custom;
         static DateTime customStamp;
@@ -93,11 +93,11 @@ namespace LanraTec
             return f;
         }
 
-        //fills obdHl / spnHl / the FMIs from the generic rows of the tellerix codes.csv
+        //fills obdTellerix / spnTellerix / the FMIs from the generic rows of the tellerix codes.csv
         static void LoadTellerix()
         {
-            obdHl = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            spnHl = new Dictionary<string, string>();
+            obdTellerix = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            spnTellerix = new Dictionary<string, string>();
             List<string> head = null;
             foreach (string raw in Resource("tellerix-codes.csv"))
             {
@@ -121,13 +121,13 @@ namespace LanraTec
                 if (rt == "OBD_DTC")
                 {
                     string code = Col("code");
-                    if (code != "") obdHl[code.ToUpperInvariant()] = desc;
+                    if (code != "") obdTellerix[code.ToUpperInvariant()] = desc;
                 }
                 else if (rt == "SPN_PARAMETER")
                 {
                     // Parsing to int and back drops leading zeros, so "0110" is stored as "110",
                     // matching spn.ToString() at lookup.
-                    if (int.TryParse(Col("spn"), out n)) spnHl[n.ToString()] = desc;
+                    if (int.TryParse(Col("spn"), out n)) spnTellerix[n.ToString()] = desc;
                 }
                 else if (rt == "FMI_MEANING")
                 {
@@ -187,7 +187,7 @@ namespace LanraTec
             code = (code ?? "").Trim().ToUpperInvariant();
             string t;
             if (custom.TryGetValue(code, out t)) { source = SrcMine; return t; }
-            if (obdHl.TryGetValue(code, out t)) { source = SrcTellerix; return t; }
+            if (obdTellerix.TryGetValue(code, out t)) { source = SrcTellerix; return t; }
             if (obdBuiltIn.TryGetValue(code, out t)) { source = SrcBuiltIn; return t; }
             source = NotAvailable;
             // With no entry, the group text from Group is appended, and ObdSource returns exactly
@@ -241,7 +241,7 @@ namespace LanraTec
             // A user entry keyed on the SPN alone still gets the failure-mode text appended, and
             // it wins over the Tellerix and built-in names.
             if (custom.TryGetValue("SPN" + spn, out t)) { source = SrcMine; return t + ": " + fmtxt; }
-            if (spnHl.TryGetValue(k, out t))
+            if (spnTellerix.TryGetValue(k, out t))
             {
                 source = "Tellerix code list - generic J1939 interpretation (parameter + failure mode), not an OEM definition";
                 return t + ": " + fmtxt;

@@ -72,11 +72,11 @@ namespace LanraTec
                         object iso = k.GetValue("ISO15765");
                         if (iso != null && iso.ToString() == "0") continue;
 
-                        string idx    = k.GetValue("Name")   as string;
+                        string regName = k.GetValue("Name")   as string;
                         string vendor = k.GetValue("Vendor") as string ?? "";
 
                         // Lookup.J2534Adapter gives null for adapters that aren't to be listed.
-                        string name = Lookup.J2534Adapter(idx ?? sub, sub, vendor, dll);
+                        string name = Lookup.J2534Adapter(regName ?? sub, sub, vendor, dll);
                         if (name == null) continue;
 
                         found.Add(new J2534Device { Name = name, Dll = dll });
@@ -313,12 +313,12 @@ namespace LanraTec
                     // msg holds 16 slots of MSG_SIZE each, allocated in Open. num must never
                     // exceed 16 or reads run past the buffer.
                     var m = (System.IntPtr)msg + i * MSG_SIZE;
-                    uint mid = (uint)Marshal.ReadInt32(m, 4);
+                    uint rxStatus = (uint)Marshal.ReadInt32(m, 4);
                     int len = Marshal.ReadInt32(m, 16);
                     // Bits 0x1, 0x2 and 0x8 of RxStatus mark our own transmitted echoes,
                     // first-frame indications and TX-done indications, so only received messages
                     // pass. Five bytes is the minimum: the 4-byte CAN id plus one data byte.
-                    if ((mid & 0xB) == 0 && len >= 5)
+                    if ((rxStatus & 0xB) == 0 && len >= 5)
                     {
                         var data = new byte[len];
                         Marshal.Copy(m + 24, data, 0, len);
