@@ -100,12 +100,12 @@ namespace LanraTec
         {
             switch (canId)
             {
-                case 2024: return "Engine (ECM)";
-                case 2025: return "Transmission (TCM)";
+                case 0x7E8: return "Engine (ECM)";
+                case 0x7E9: return "Transmission (TCM)";
             }
             // The mask keeps every ID bit except the low byte. That byte is taken as the source
             // address and named through SourceAddress.
-            if ((canId & 0x1FFFFF00) == 417001728) return ModuleName(canId & 0xFF);
+            if ((canId & 0x1FFFFF00) == 0x18DAF100) return ModuleName(canId & 0xFF);
             // Unknown IDs show in hex with at least three digits: 0x123 gives "Module 123".
             return "Module " + canId.ToString("X3");
         }

@@ -892,7 +892,7 @@ namespace LanraTec
                     var lines = new List<string> { f.Description, "Module: " + f.Module };
                     if (f.Count > 0) lines.Add("Times seen: " + f.Count);
                     // The generic "not available" source adds nothing, so it is left out.
-                    if (f.Source != "" && f.Source != "Definition not available for this application")
+                    if (f.Source != "" && f.Source != Codes.NotAvailable)
                         lines.Add("Definition: " + f.Source + ". Confirm with the maker's service info before replacing parts.");
                     codesFlow.Controls.Add(Card(f.Code + "     " + f.Status.ToUpper(), lines, stripe, 13f));
                 }

@@ -155,7 +155,7 @@ namespace LanraTec
             byte[] rcv = { 1 };
             log("RP1210 receive on -> " + command(18, client, rcv, 1));
             // protect our address 249
-            byte[] claim = { 249, 0, 0, 0, 0, 0, 0, 0, 0x80, 0 };
+            byte[] claim = { MY_ADDRESS, 0, 0, 0, 0, 0, 0, 0, 0x80, 0 };
             log("RP1210 protect address -> " + command(19, client, claim, (short)claim.Length));
             System.Threading.Thread.Sleep(300);
             return true;
@@ -185,7 +185,7 @@ namespace LanraTec
         public void Request(int pgn, byte dest)
         {
             // 18 EA <dest> F9: standard request from our address 0xF9
-            byte[] m = { 0, 0xEA, 0, 6, 0xF9, 0, 0, 0, 0 };
+            byte[] m = { 0, 0xEA, 0, 6, MY_ADDRESS, 0, 0, 0, 0 };
             // Bytes 0-2 are PGN 59904 (PGN_REQUEST) low byte first, byte 4 is our source 0xF9
             // (MY_ADDRESS) and byte 5 is the destination. The requested PGN follows in three
             // bytes, low first: 65260 = 0xFEEC goes out as EC FE 00.
