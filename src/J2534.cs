@@ -312,7 +312,7 @@ namespace LanraTec
                 {
                     // msg holds 16 slots of MSG_SIZE each, allocated in Open. num must never
                     // exceed 16 or reads run past the buffer.
-                    var m = (System.IntPtr)msg + i * MSG_SIZE;
+                    var m = msg + i * MSG_SIZE;
                     uint rxStatus = (uint)Marshal.ReadInt32(m, 4);
                     int len = Marshal.ReadInt32(m, 16);
                     // Bits 0x1, 0x2 and 0x8 of RxStatus mark our own transmitted echoes,

@@ -986,8 +986,7 @@ namespace LanraTec
                 if (last != null && last.Faults.Count > 0 && beforeClear == null)
                     beforeClear = last;
 
-                string outcome = await Task.Run(() => session.ClearCodes());
-                string result = outcome;
+                string result = await Task.Run(() => session.ClearCodes());
                 clearedAt = DateTime.Now;
                 status.Text = "Clear sent. Re-reading codes...";
 
