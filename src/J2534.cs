@@ -10,7 +10,7 @@ using System.Threading;
 namespace LanraTec
 {
     // OBD-II over CAN through a J2534 pass-thru adapter listed in the registry.
-    public class J2534 : System.IDisposable
+    public class J2534 : IDisposable
     {
         const uint ISO15765 = 6;
 
@@ -28,15 +28,15 @@ namespace LanraTec
         const uint CAN_29BIT_ID = 0x100;        // 29-bit CAN identifiers
 
         [DllImport("kernel32", CharSet = CharSet.Ansi)]
-        static extern System.IntPtr LoadLibrary(string path);
+        static extern IntPtr LoadLibrary(string path);
 
         [DllImport("kernel32", CharSet = CharSet.Ansi)]
-        static extern System.IntPtr GetProcAddress(System.IntPtr h, string name);
+        static extern IntPtr GetProcAddress(IntPtr h, string name);
 
         [DllImport("kernel32")]
-        static extern bool FreeLibrary(System.IntPtr h);
+        static extern bool FreeLibrary(IntPtr h);
 
-        System.IntPtr lib, msg;
+        IntPtr lib, msg;
         OpenD open;
         CloseD close;
         ConnectD connect;
@@ -49,7 +49,7 @@ namespace LanraTec
         uint dev, chan;
         bool devOpen, chanOpen;
 
-        readonly System.Action<string> log;
+        readonly Action<string> log;
         bool ext;         // 29-bit CAN
 
         // Lists the installed J2534 adapters that Lookup recognises.
@@ -92,15 +92,15 @@ namespace LanraTec
 
         public string Mode = "";
 
-        public J2534(System.Action<string> log) { this.log = log; }
+        public J2534(Action<string> log) { this.log = log; }
 
         // Looks up a driver entry point as a delegate.
 
         T Fn<T>(string name) where T : class
         {
             var p = GetProcAddress(lib, name);
-            if (p == System.IntPtr.Zero)
-                throw new System.Exception("The J2534 driver is missing " + name);
+            if (p == IntPtr.Zero)
+                throw new Exception("The J2534 driver is missing " + name);
             return Marshal.GetDelegateForFunctionPointer(p, typeof(T)) as T;
         }
 
@@ -108,8 +108,8 @@ namespace LanraTec
         public void Open(J2534Device d)
         {
             lib = LoadLibrary(d.Dll);
-            if (lib == System.IntPtr.Zero)
-                throw new System.Exception("Couldn't load the J2534 driver " + d.Dll);
+            if (lib == IntPtr.Zero)
+                throw new Exception("Couldn't load the J2534 driver " + d.Dll);
 
             open       = Fn<OpenD>("PassThruOpen");
             close      = Fn<CloseD>("PassThruClose");
@@ -123,10 +123,10 @@ namespace LanraTec
             msg        = Marshal.AllocHGlobal(MSG_SIZE * 16);
 
             // A null name opens the driver's default device.
-            int r = open(System.IntPtr.Zero, out dev);
+            int r = open(IntPtr.Zero, out dev);
             log("PassThruOpen -> " + r);
             if (r != 0)
-                throw new System.Exception("The J2534 adapter didn't open (error " + r + "). Check the USB cable.");
+                throw new Exception("The J2534 adapter didn't open (error " + r + "). Check the USB cable.");
             devOpen = true;
 
             // 11-bit and 29-bit at 500k first, then the same at 250k.
@@ -178,7 +178,7 @@ namespace LanraTec
             int r = connect(dev, ISO15765, extended ? CAN_29BIT_ID : 0, baud, out chan);
             log("PassThruConnect " + Mode + " -> " + r);
             if (r != 0)
-                throw new System.Exception("Couldn't start " + Mode + " (error " + r + ").");
+                throw new Exception("Couldn't start " + Mode + " (error " + r + ").");
             chanOpen = true;
 
             uint proto = extended ? CAN_29BIT_ID : 0u;
@@ -220,7 +220,7 @@ namespace LanraTec
             }
 
             if (good == 0)
-                throw new System.Exception("The J2534 driver wouldn't set up OBD-II receive filters. Send the log to the office.");
+                throw new Exception("The J2534 driver wouldn't set up OBD-II receive filters. Send the log to the office.");
         }
 
         // The driver's own text for its last error, or "" if it gives none.
@@ -230,9 +230,9 @@ namespace LanraTec
             {
                 // Looked up on each call because not every driver exports it.
                 var p = GetProcAddress(lib, "PassThruGetLastError");
-                if (p == System.IntPtr.Zero) return "";
+                if (p == IntPtr.Zero) return "";
                 var g = (GetLastErrorD)Marshal.GetDelegateForFunctionPointer(p, typeof(GetLastErrorD));
-                var text = new System.Text.StringBuilder(256);
+                var text = new StringBuilder(256);
                 g(text);
                 return text.Length > 0 ? "(" + text.ToString().Trim() + ")" : "";
             }
@@ -247,7 +247,7 @@ namespace LanraTec
 
         // An ISO15765 PASSTHRU_MSG holding the given data and flags.
 
-        static System.IntPtr Pack(byte[] data, uint txFlags)
+        static IntPtr Pack(byte[] data, uint txFlags)
         {
             var p = Marshal.AllocHGlobal(MSG_SIZE);
             // Zeroes the 24-byte header, then fills ProtocolID at offset 0, TxFlags at 8 and
@@ -270,7 +270,7 @@ namespace LanraTec
             {
                 // READ_VBATT goes to the device, not the channel, and returns millivolts: 12480
                 // becomes "12.5 V". Any failure gives "".
-                return ioctl(dev, READ_VBATT, System.IntPtr.Zero, o) == 0
+                return ioctl(dev, READ_VBATT, IntPtr.Zero, o) == 0
                     ? (Marshal.ReadInt32(o) / 1000.0).ToString("0.0") + " V" : "";
             }
             catch { return ""; }
@@ -408,7 +408,7 @@ namespace LanraTec
             var cals = Ask(new byte[] { 9, 4 }, 1000);
             foreach (var a in cals.Where(x => x.Data.Length > 3 && x.Data[0] == 0x49 && x.Data[1] == 0x04))
             {
-                var parts = new System.Collections.Generic.List<string>();
+                var parts = new List<string>();
                 // CalIDs come in 16-byte blocks after 49 04 and the count. A short trailing block
                 // is dropped.
                 for (int i = 3; i + 16 <= a.Data.Length; i += 16)
@@ -514,8 +514,8 @@ namespace LanraTec
             try { if (chanOpen) disconnect(chan); } catch { }
             try { if (devOpen) close(dev); } catch { }
             chanOpen = devOpen = false;
-            if (msg != System.IntPtr.Zero) { Marshal.FreeHGlobal(msg); msg = System.IntPtr.Zero; }
-            if (lib != System.IntPtr.Zero) { FreeLibrary(lib); lib = System.IntPtr.Zero; }
+            if (msg != IntPtr.Zero) { Marshal.FreeHGlobal(msg); msg = IntPtr.Zero; }
+            if (lib != IntPtr.Zero) { FreeLibrary(lib); lib = IntPtr.Zero; }
         }
 
         /// <summary>
@@ -525,7 +525,7 @@ namespace LanraTec
         static readonly byte[] ExtAddrs = { 0, 1, 3, 0x0B, 0x10, 0x17, 0x21, 0x3D };
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        delegate int OpenD(System.IntPtr name, out uint dev);
+        delegate int OpenD(IntPtr name, out uint dev);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         delegate int CloseD(uint dev);
@@ -537,19 +537,19 @@ namespace LanraTec
         delegate int DisconnectD(uint chan);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        delegate int FilterD(uint chan, uint type, System.IntPtr mask, System.IntPtr pattern, System.IntPtr flow, out uint id);
+        delegate int FilterD(uint chan, uint type, IntPtr mask, IntPtr pattern, IntPtr flow, out uint id);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        delegate int IoctlD(uint id, uint ioctl, System.IntPtr input, System.IntPtr output);
+        delegate int IoctlD(uint id, uint ioctl, IntPtr input, IntPtr output);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        delegate int ReadD(uint chan, System.IntPtr msgs, ref uint num, uint timeout);
+        delegate int ReadD(uint chan, IntPtr msgs, ref uint num, uint timeout);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        delegate int WriteD(uint chan, System.IntPtr msgs, ref uint num, uint timeout);
+        delegate int WriteD(uint chan, IntPtr msgs, ref uint num, uint timeout);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
-        delegate int GetLastErrorD(System.Text.StringBuilder text);
+        delegate int GetLastErrorD(StringBuilder text);
     }
 
 }

@@ -102,7 +102,7 @@ namespace LanraTec
         const string BOTH = "Heavy duty + pickup";
         private const string DEG = "°F";
 
-        static string ChoiceFile { get { return System.IO.Path.Combine(Session.DataDir, "live-values.txt"); } }
+        static string ChoiceFile { get { return Path.Combine(Session.DataDir, "live-values.txt"); } }
 
         public static HashSet<string> Chosen()
         {
@@ -135,8 +135,8 @@ namespace LanraTec
             chosen = new HashSet<string>(names);
             try
             {
-                System.IO.Directory.CreateDirectory(Session.DataDir);
-                System.IO.File.WriteAllLines(ChoiceFile, chosen.ToArray());
+                Directory.CreateDirectory(Session.DataDir);
+                File.WriteAllLines(ChoiceFile, chosen.ToArray());
             }
             catch { }
         }
@@ -145,7 +145,7 @@ namespace LanraTec
         {
             // Clearing the cache makes the next Chosen() rebuild from the defaults, because the
             // file is gone.
-            try { System.IO.File.Delete(ChoiceFile); } catch { }
+            try { File.Delete(ChoiceFile); } catch { }
             chosen = null;
         }
 
@@ -194,7 +194,7 @@ namespace LanraTec
         static double? Gear(double? v) { return v.HasValue && v.Value <= 250 ? (double?)(v.Value - 125.0) : null; }
 
         // SAE J1939 (heavy-duty) parameters, bytes scaled per the standard.
-        public static void J1939(LanraTec.Rp1210.Frame f, LanraTec.PutValue put)
+        public static void J1939(Rp1210.Frame f, PutValue put)
         {
             var d = f.Data;
             // PGNs not listed here are ignored.
@@ -319,7 +319,7 @@ namespace LanraTec
         static double? baro; // barometric pressure (PID 0x33), used to derive boost
 
         /// <summary>OBD-II pickup mode-01 PID, scaled per SAE J1979.</summary>
-        public static void Obd(byte pid, byte[] r, LanraTec.PutValue put)
+        public static void Obd(byte pid, byte[] r, PutValue put)
         {
             // A, B: single data bytes (0 if the response is too short — leaves 0.0 rather than an error)
             Func<int, double> B = i => r.Length > 2 + i ? r[2 + i] : 0;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
+using System.Linq;
 
 namespace LanraTec
 {
@@ -202,7 +203,7 @@ namespace LanraTec
         {
             // Accepts digits and uppercase letters except I, O and Q, so lowercase input is
             // rejected.
-            return v != null && v.Length == 17 && System.Linq.Enumerable.All(v, c => (c >= 'A' && c <= 'Z' && c != 'I' && c != 'O' && c != 'Q') || (c >= '0' && c <= '9'));
+            return v != null && v.Length == 17 && v.All(c => (c >= 'A' && c <= 'Z' && c != 'I' && c != 'O' && c != 'Q') || (c >= '0' && c <= '9'));
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Reflection;
 
 namespace LanraTec
@@ -42,10 +43,10 @@ namespace LanraTec
                 File.Delete(dest);
             if (picked.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
             {
-                System.IO.Compression.ZipArchive zip;
+                ZipArchive zip;
                 try
                 {
-                    zip = System.IO.Compression.ZipFile.OpenRead(picked);
+                    zip = ZipFile.OpenRead(picked);
                 }
                 catch
                 {
@@ -53,7 +54,7 @@ namespace LanraTec
                 }
                 using (zip)
                 {
-                    var hits = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(zip.Entries, e => string.Equals(e.Name, "LanraTec.exe", StringComparison.OrdinalIgnoreCase)));
+                    var hits = zip.Entries.Where(e => string.Equals(e.Name, "LanraTec.exe", StringComparison.OrdinalIgnoreCase)).ToList();
                     if (hits.Count == 0)
                         throw new Exception("That zip doesn't have LanraTec.exe in it. Use the LanraTec update zip from the office.");
                     if (hits.Count > 1)

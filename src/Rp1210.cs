@@ -157,7 +157,7 @@ namespace LanraTec
             // protect our address 249
             byte[] claim = { MY_ADDRESS, 0, 0, 0, 0, 0, 0, 0, 0x80, 0 };
             log("RP1210 protect address -> " + command(19, client, claim, (short)claim.Length));
-            System.Threading.Thread.Sleep(300);
+            Thread.Sleep(300);
             return true;
         }
 
