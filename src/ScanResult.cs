@@ -7,7 +7,7 @@ namespace LanraTec
     public class ScanResult
     {
         public bool Demo;
-        public string Protocol = "";     //OBD-II (CAN 500k) / Heavy duty (J1939)
+        public string Protocol = "";     //Light duty (OBD-II CAN 500k 11-bit) / Heavy duty (J1939)
         public string Adapter = "";
         public string Vin = "";
         /// <summary>
